@@ -182,7 +182,7 @@ internal static class Distributor
         in GenericPickupController.CreatePickupInfo info, Vector3 position)
     {
         var mode = Settings.ModeFor(source);
-        if (mode == DistributionMode.Off) return false;
+        if (mode == DistributionMode.Disabled) return false;
         // Only plain droplets are sent. Drops with picker options or a prefab override spawn as
         // usual.
         if (info.pickerOptions != null || info.prefabOverride) return false;
@@ -220,7 +220,7 @@ internal static class Distributor
         // When the mode finds nobody, the fallback mode gets a try.
         var fallback = Settings.Fallback;
         var usedFallback = false;
-        if (!chosen && fallback != DistributionMode.Off)
+        if (!chosen && fallback != DistributionMode.Disabled)
         {
             // The fallback runs without an owner, so only modes that look at every player can find
             // someone.
@@ -334,7 +334,7 @@ internal static class Distributor
             return IsValid(owner) ? owner : null;
         }
 
-        if (mode == DistributionMode.Off) return null;
+        if (mode == DistributionMode.Disabled) return null;
 
         var instances = PlayerCharacterMasterController.instances;
         var count = instances.Count;
@@ -397,8 +397,8 @@ internal static class Distributor
             var dropletDef = PickupCatalog.GetPickupDef(pickup.pickupIndex);
             orb.iconPickup = VanillaCubeIcon(dropletDef, pickup.pickupIndex);
             var icon = CubeIcons.For(dropletDef);
-            // Black cubes fly with the plain cube icon and no mark.
-            if (icon != CubeIcon.Black)
+            // Unmarked (None) cubes fly with the plain cube icon and no mark.
+            if (icon != CubeIcon.None)
             {
                 orb.decorate = data => CubeIcons.Mark(data, icon);
             }

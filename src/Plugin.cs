@@ -169,12 +169,12 @@ namespace AutoLootDistribution
         private static void OnSacrificeDeath(Action<DamageReport> orig, DamageReport report)
         {
             // A null report gives a null owner rather than throwing.
-            using (new Scope(Source.VesselOfOrigin, report?.attackerMaster))
+            using (new Scope(Source.MonsterKill, report?.attackerMaster))
                 orig(report);
         }
         private static void OnGlobalDeathRewards(Action<GlobalDeathRewards, DamageReport> orig, GlobalDeathRewards self, DamageReport report)
         {
-            using (new Scope(Source.VesselOfOrigin, report?.attackerMaster))
+            using (new Scope(Source.MonsterKill, report?.attackerMaster))
                 orig(self, report);
         }
 
@@ -314,7 +314,7 @@ namespace AutoLootDistribution
 
         private static void OnSolusVendorDrop(Action<DropItem> orig, DropItem self)
         {
-            using (new Scope(Source.SolusVendor, OwnerOf(self.outer ? self.outer.gameObject : null)))
+            using (new Scope(Source.CharityNode, OwnerOf(self.outer ? self.outer.gameObject : null)))
                 orig(self);
         }
 
@@ -329,17 +329,17 @@ namespace AutoLootDistribution
 
         private static void OnKeySpawner(Action<PowerOrbKeySpawner, DamageReport> orig, PowerOrbKeySpawner self, DamageReport report)
         {
-            using (new Scope(Source.CloseKey, report?.attackerMaster))
+            using (new Scope(Source.CraterKeys, report?.attackerMaster))
                 orig(self, report);
         }
         private static void OnKeyEventIdle(Action<PowerOrbEventIdle, DamageReport> orig, PowerOrbEventIdle self, DamageReport report)
         {
-            using (new Scope(Source.CloseKey, report?.attackerMaster))
+            using (new Scope(Source.CraterKeys, report?.attackerMaster))
                 orig(self, report);
         }
         private static void OnKeyEventSpawnOrb(Action<PowerOrbEventSpawnOrb, DamageReport> orig, PowerOrbEventSpawnOrb self, DamageReport report)
         {
-            using (new Scope(Source.CloseKey, report?.attackerMaster))
+            using (new Scope(Source.CraterKeys, report?.attackerMaster))
                 orig(self, report);
         }
 
@@ -348,7 +348,7 @@ namespace AutoLootDistribution
         private static void OnItemAttemptGrant(ItemGrantOrig orig, ref PickupDef.GrantContext context)
         {
             GenericPickupController controller = context.controller;
-            PickupDef def = PickupCatalog.GetPickupDef(context.pickup.pickupIndex);
+            PickupDef def = PickupCatalog.GetPickupDef(context.uniquePickup.pickupIndex);
             // A pickup is marked Duplicated only for the length of the grant, and only when it
             // wasn't Duplicated already. A flag that was already set is never cleared by the
             // finally block.
@@ -440,7 +440,7 @@ namespace AutoLootDistribution
 
         private static void OnChefDrop(Action<CookingToIdle> orig, CookingToIdle self)
         {
-            using (new Scope(Source.Chef, OwnerOf(self.outer ? self.outer.gameObject : null)))
+            using (new Scope(Source.WanderingChef, OwnerOf(self.outer ? self.outer.gameObject : null)))
                 orig(self);
         }
 
@@ -527,7 +527,7 @@ namespace AutoLootDistribution
         /// <summary>
         /// Runs for every droplet, so the source and owner are read from whatever scope is open at
         /// this moment. A pending Sonorous flag overrides the scope. With no scope, the droplet is
-        /// treated as Unknown only when that mode is not Off; otherwise it stays None and is left
+        /// treated as Unknown only when that mode is not Disabled; otherwise it stays None and is left
         /// alone.
         /// </summary>
         private static void OnCreatePickupDroplet(Action<GenericPickupController.CreatePickupInfo, UnityEngine.Vector3, UnityEngine.Vector3> orig, GenericPickupController.CreatePickupInfo info, UnityEngine.Vector3 position, UnityEngine.Vector3 velocity)
@@ -541,7 +541,7 @@ namespace AutoLootDistribution
                 source = Source.SonorousWhispers;
                 sourceOwner = deathAttacker;
             }
-            else if (source == Source.None && Settings.ModeFor(Source.Unknown) != Mode.Off)
+            else if (source == Source.None && Settings.ModeFor(Source.Unknown) != DistributionMode.Disabled)
             {
                 source = Source.Unknown;
             }
