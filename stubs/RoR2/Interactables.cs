@@ -70,19 +70,18 @@ namespace RoR2
         protected override void Use(Interactor activator) => EntityStateMachine.On(gameObject).SetNextState(new DropItem());
     }
 
-    // The Wandering CHEF: takes the recipe's ingredients from the cook, keeps the meal and drops it
-    // when the cooking is done.
+    // The Wandering CHEF: takes the recipe's ingredients from the cook, keeps the meal (its pickup)
+    // and drops it when the cooking is done.
     public class MealPrepController : InteractableBehaviour
     {
         public PickupIndex[] ingredients = new PickupIndex[0];
-        public PickupIndex reward;
         public int rewardCount = 1;
         internal PickupIndex cooked = PickupIndex.none;
         internal int cookedCount;
 
         protected override void Use(Interactor activator)
         {
-            BeginCookingServer(activator, ingredients, reward, rewardCount);
+            BeginCookingServer(activator, ingredients, pickup.pickupIndex, rewardCount);
             EntityStateMachine.On(gameObject).SetNextState(new CookingToIdle());
         }
 

@@ -63,14 +63,36 @@ internal static class Game
     };
 
     /// <summary>An object of the game at a place, with the item it gives.</summary>
-    public static T Spawn<T>(string name, string item, float x = 30) where T : InteractableBehaviour
+    public static T Spawn<T>(string name, string item, float x = 30) where T : InteractableBehaviour =>
+        (T)Spawn(typeof(T), name, item, x);
+
+    public static InteractableBehaviour Spawn(Type type, string name, string item, float x = 30)
     {
         var go = new GameObject(name + "(Clone)");
         go.transform.position = new Vector3(x, 0, 0);
-        var behaviour = go.AddComponent<T>();
+        var behaviour = (InteractableBehaviour)go.AddComponent(type);
         behaviour.pickup = Pickup(item);
         return behaviour;
     }
+
+    /// <summary>Every source Disabled but the one named by its setting key, set to this mode.</summary>
+    public static void OnlySource(string key, DistributionMode mode = DistributionMode.Owner)
+    {
+        foreach (var s in Settings.Sources) s.mode.Value = s.key == key ? mode : DistributionMode.Disabled;
+    }
+
+    /// <summary>A minion of this master, with a body.</summary>
+    public static CharacterMaster Minion(CharacterMaster owner, string name = "Drone")
+    {
+        var minion = new GameObject(name).AddComponent<CharacterMaster>();
+        minion.minionOwnership.ownerMaster = owner;
+        minion.SpawnBody(new Vector3(5, 0, 5));
+        return minion;
+    }
+
+    /// <summary>All the items a player holds.</summary>
+    public static int Held(CharacterMaster player) =>
+        Enumerable.Range(0, ItemCatalog.itemCount).Sum(i => player.inventory.GetItemCountEffective((ItemIndex)i));
 
     public static void Use(CharacterMaster player, Component target) =>
         player.GetBody().GetComponent<Interactor>().PerformInteraction(target.gameObject);
