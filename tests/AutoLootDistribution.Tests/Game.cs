@@ -94,6 +94,11 @@ internal static class Game
     public static int Held(CharacterMaster player) =>
         Enumerable.Range(0, ItemCatalog.itemCount).Sum(i => player.inventory.GetItemCountEffective((ItemIndex)i));
 
+    /// <summary>A droplet of no known source, such as a game event's, at a place.</summary>
+    public static void Droplet(UniquePickup pickup, float x = 30, bool recycled = false) =>
+        PickupDropletController.CreatePickupDroplet(new GenericPickupController.CreatePickupInfo { pickup = pickup, recycled = recycled },
+            new Vector3(x, 0, 0), Vector3.zero);
+
     public static void Use(CharacterMaster player, Component target) =>
         player.GetBody().GetComponent<Interactor>().PerformInteraction(target.gameObject);
 
