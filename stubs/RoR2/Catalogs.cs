@@ -149,6 +149,7 @@ namespace RoR2
             ("BearVoid", "Safer Spaces", ItemTier.VoidTier1, null),
             ("EquipmentMagazineVoid", "Lysate Cell", ItemTier.VoidTier2, null),
             ("HexOfGreed", "Hex of Greed", ItemTier.Hex, null),
+            ("CookedMeal", "Cooked Meal", ItemTier.FoodTier, null),
             ("DrizzlePlayerHelper", "Drizzle Helper", ItemTier.NoTier, null),
         };
 

@@ -21,7 +21,9 @@ internal static class Game
 {
     static readonly StringWriter log = new();
     public static readonly string ConfigPath;
-    public static readonly string OldConfig, LoadLog;
+    public static readonly string OldConfig, LoadLog, LoadConfig;
+    public static readonly (string key, DistributionMode mode)[] LoadModes;
+    public static readonly FallbackMode LoadFallback;
 
     static Game()
     {
@@ -36,10 +38,14 @@ internal static class Game
         Chainloader.LoadPlugins(typeof(RiskOfOptions.RiskOfOptionsPlugin).Assembly, typeof(Plugin).Assembly);
         RoR2Application.Load();
         LoadLog = log.ToString();
+        LoadConfig = ConfigText;
+        LoadModes = Settings.Sources.Select(s => (s.key, s.mode.Value)).ToArray();
+        LoadFallback = Settings.fallback.Value;
     }
 
     public static string Log => log.ToString();
     public static string ConfigText => File.ReadAllText(ConfigPath);
+    public static void ClearLog() => log.GetStringBuilder().Clear();
 
     /// <summary>A new run of this many players on its first stage, settings at their defaults.</summary>
     public static Run Start(int players = 2)
@@ -51,7 +57,7 @@ internal static class Game
         var run = new GameObject("Run").AddComponent<Run>();
         for (var i = 1; i <= players; i++) run.AddPlayer("P" + i);
         run.AdvanceStage();
-        log.GetStringBuilder().Clear();
+        ClearLog();
         return run;
     }
 
