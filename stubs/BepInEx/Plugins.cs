@@ -25,16 +25,13 @@ namespace BepInEx
     public class BepInDependency : Attribute
     {
         public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
-        public string DependencyGUID { get; }
-        public DependencyFlags Flags { get; }
-        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency) { this.DependencyGUID = DependencyGUID; this.Flags = Flags; }
+        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency) { }
     }
 
     public class PluginInfo
     {
         public BepInPlugin Metadata { get; internal set; }
         public string Location { get; internal set; }
-        public BaseUnityPlugin Instance { get; internal set; }
     }
 
     public static class Paths
@@ -79,8 +76,7 @@ namespace BepInEx.Bootstrap
             }
             var manager = new GameObject("BepInEx_Manager");
             UnityEngine.Object.DontDestroyOnLoad(manager);
-            foreach (var type in types)
-                PluginInfos[type.GetCustomAttribute<BepInPlugin>().GUID].Instance = (BaseUnityPlugin)manager.AddComponent(type);
+            foreach (var type in types) manager.AddComponent(type);
         }
     }
 }

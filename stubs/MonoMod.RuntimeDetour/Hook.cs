@@ -15,13 +15,16 @@ namespace MonoMod.RuntimeDetour
 {
     public class Hook : IDisposable
     {
+#if NET
         static readonly Dictionary<MethodBase, Hook> active = new Dictionary<MethodBase, Hook>();
+        static readonly Harmony Harmony = new Harmony("MonoMod.RuntimeDetour.Hook");
         // Set just before the original is called through its delegate, so that one call passes by.
         [ThreadStatic] static MethodBase passThrough;
 
         readonly MethodBase from;
         readonly MethodInfo to;
         readonly Delegate original;
+#endif
 
         public Hook(MethodBase from, MethodInfo to)
         {
@@ -47,8 +50,6 @@ namespace MonoMod.RuntimeDetour
         }
 
 #if NET
-        static readonly Harmony Harmony = new Harmony("MonoMod.RuntimeDetour.Hook");
-
         // A delegate of the handler's first parameter type that calls the original method.
         Delegate MakeOriginal(Type delegateType)
         {

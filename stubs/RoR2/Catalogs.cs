@@ -18,7 +18,7 @@ namespace RoR2
         AssignedAtRuntime, FoodTier, Cursed, Page, Hex, Hallowed
     }
 
-    public enum ItemTag { Any, Damage, Healing, Utility, Scrap = 9, WorldUnique = 11, ObjectiveRelated = 26, QuestKey = 32 }
+    public enum ItemTag { WorldUnique = 11, ObjectiveRelated = 26, QuestKey = 32 }
 
     public class ItemGroupType : ScriptableObject { }
 
@@ -78,15 +78,12 @@ namespace RoR2
         public bool isLunar;
     }
 
-    public class ItemTierDef : ScriptableObject
-    {
-        public ItemTier tier;
-    }
+    public class ItemTierDef : ScriptableObject { }
 
     public static class ItemTierCatalog
     {
         public static ItemTierDef GetItemTierDef(ItemTier tier) =>
-            ItemCatalog.itemCount == 0 ? null : new ItemTierDef { tier = tier, name = tier + "Def" };
+            ItemCatalog.itemCount == 0 ? null : new ItemTierDef { name = tier + "Def" };
     }
 
     public static class ItemCatalog
@@ -108,13 +105,13 @@ namespace RoR2
         // The built-in set: internal name, English name, tier and tags.
         static readonly (string name, string english, ItemTier tier, ItemTag[] tags)[] builtIn =
         {
-            ("ScrapWhite", "Item Scrap, White", ItemTier.Tier1, new[] { ItemTag.Scrap }),
-            ("ScrapGreen", "Item Scrap, Green", ItemTier.Tier2, new[] { ItemTag.Scrap }),
-            ("ScrapRed", "Item Scrap, Red", ItemTier.Tier3, new[] { ItemTag.Scrap }),
-            ("ScrapYellow", "Item Scrap, Yellow", ItemTier.Boss, new[] { ItemTag.Scrap }),
-            ("ScrapWhiteSuppressed", "Strange Scrap, White", ItemTier.Tier1, new[] { ItemTag.Scrap }),
-            ("ScrapGreenSuppressed", "Strange Scrap, Green", ItemTier.Tier2, new[] { ItemTag.Scrap }),
-            ("ScrapRedSuppressed", "Strange Scrap, Red", ItemTier.Tier3, new[] { ItemTag.Scrap }),
+            ("ScrapWhite", "Item Scrap, White", ItemTier.Tier1, null),
+            ("ScrapGreen", "Item Scrap, Green", ItemTier.Tier2, null),
+            ("ScrapRed", "Item Scrap, Red", ItemTier.Tier3, null),
+            ("ScrapYellow", "Item Scrap, Yellow", ItemTier.Boss, null),
+            ("ScrapWhiteSuppressed", "Strange Scrap, White", ItemTier.Tier1, null),
+            ("ScrapGreenSuppressed", "Strange Scrap, Green", ItemTier.Tier2, null),
+            ("ScrapRedSuppressed", "Strange Scrap, Red", ItemTier.Tier3, null),
             ("Syringe", "Soldier's Syringe", ItemTier.Tier1, null),
             ("Hoof", "Paul's Goat Hoof", ItemTier.Tier1, null),
             ("Bear", "Tougher Times", ItemTier.Tier1, null),

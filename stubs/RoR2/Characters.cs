@@ -57,7 +57,7 @@ namespace RoR2
 
     public class CharacterBody : MonoBehaviour
     {
-        public enum PickupClass { Item, TempItem, Equipment }
+        public enum PickupClass { Item, TempItem }
 
         public CharacterMaster master;
         public GameObject currentVehicle;
@@ -114,7 +114,7 @@ namespace RoR2
         public CharacterBody victimBody;
     }
 
-    public enum Interactability { Disabled, ConditionsNotMet, Available }
+    public enum Interactability { Disabled, Available }
 
     public interface IInteractable
     {

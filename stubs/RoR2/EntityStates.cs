@@ -11,7 +11,6 @@ namespace RoR2
 
         public void SetNextState(EntityStates.EntityState next)
         {
-            state?.OnExit();
             state = next;
             next.outer = this;
             next.OnEnter();
@@ -31,7 +30,6 @@ namespace EntityStates
     {
         public EntityStateMachine outer;
         public virtual void OnEnter() { }
-        public virtual void OnExit() { }
         public virtual void FixedUpdate() { }
 
         // Stand-in only: drops a pickup where this state's object stands.

@@ -118,8 +118,6 @@ namespace UnityEngine
             transform = AddComponent<Transform>();
         }
 
-        public GameObject gameObject => this;
-
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
         public Component AddComponent(Type type)
@@ -132,7 +130,6 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() => components.OfType<T>().FirstOrDefault();
-        public T[] GetComponents<T>() => components.OfType<T>().ToArray();
         public bool TryGetComponent<T>(out T component) => (component = GetComponent<T>()) != null;
 
         public void SetActive(bool value)
@@ -157,7 +154,6 @@ namespace UnityEngine
     public class Transform : Component
     {
         public Vector3 position;
-        public Quaternion rotation = Quaternion.identity;
     }
 
     public class Behaviour : Component
@@ -195,13 +191,11 @@ namespace UnityEngine
     public static class Time
     {
         public static float fixedDeltaTime = 0.02f;
-        public static float time;
         internal static readonly List<Coroutine> coroutines = new List<Coroutine>();
 
         // Stand-in only: one frame of the game loop.
         public static void RunFrame()
         {
-            time += fixedDeltaTime;
             foreach (var go in GameObject.all.ToArray())
                 foreach (var m in go.components.OfType<MonoBehaviour>().ToArray())
                     if (m.isActiveAndEnabled) Message.Send(m, "FixedUpdate");
