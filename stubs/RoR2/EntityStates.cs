@@ -106,7 +106,7 @@ namespace EntityStates.Drifter
     {
         public UniquePickup salvaged;
         public override void OnEnter() => DropTempItemServer();
-        public void DropTempItemServer() => DropHere(new UniquePickup { pickupIndex = salvaged.pickupIndex, isTempItem = true, decayValue = 1f });
+        public void DropTempItemServer() => DropHere(PickupDropletController.Temp(salvaged.pickupIndex));
     }
 }
 
@@ -136,6 +136,6 @@ namespace EntityStates.Drone.DroneJunk
     {
         public UniquePickup surprise;
         public override void OnEnter() => DropTempItemServer(Vector3.up * 10f);
-        public void DropTempItemServer(Vector3 velocity) => DropHere(new UniquePickup { pickupIndex = surprise.pickupIndex, isTempItem = true, decayValue = 1f });
+        public void DropTempItemServer(Vector3 velocity) => DropHere(PickupDropletController.Temp(surprise.pickupIndex));
     }
 }

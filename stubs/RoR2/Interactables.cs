@@ -167,10 +167,7 @@ namespace RoR2.Projectile
         {
             var position = target.transform.position;
             Destroy(target);
-            PickupDropletController.Drop(new UniquePickup
-            {
-                pickupIndex = PickupCatalog.FindPickupIndex(ItemCatalog.FindItemIndex("ScrapWhite")), isTempItem = true, decayValue = 1f
-            }, position);
+            PickupDropletController.Drop(PickupDropletController.Temp(PickupCatalog.FindPickupIndex(ItemCatalog.FindItemIndex("ScrapWhite"))), position);
         }
     }
 }
@@ -200,10 +197,7 @@ namespace EntityStates.ExtractorUnit
         public void OnDestroy()
         {
             foreach (var item in copies)
-                PickupDropletController.Drop(new UniquePickup
-                {
-                    pickupIndex = PickupCatalog.FindPickupIndex(item), isTempItem = true, decayValue = 1f
-                }, transform.position);
+                PickupDropletController.Drop(PickupDropletController.Temp(PickupCatalog.FindPickupIndex(item)), transform.position);
         }
     }
 }

@@ -109,6 +109,10 @@ namespace RoR2
             controller.Recycled = pickupInfo.recycled;
         }
 
+        // Stand-in only: a fresh temporary item of this pickup.
+        internal static UniquePickup Temp(PickupIndex pickupIndex) =>
+            new UniquePickup { pickupIndex = pickupIndex, isTempItem = true, decayValue = 1f };
+
         // Stand-in only: how the game's objects drop their loot.
         internal static void Drop(UniquePickup pickup, Vector3 position, bool duplicated = false, ChestBehavior chest = null) =>
             CreatePickupDroplet(new GenericPickupController.CreatePickupInfo
