@@ -208,12 +208,13 @@ namespace AutoLootDistribution
 
         private static void OnChestItemDrop(Action<ChestBehavior> orig, ChestBehavior self)
         {
-            //Skip the golden chest.
+            //Skip the golden chest: tagged Ignored, so the Unknown fallback doesn't claim it either.
             if (DelusionChestController.isDelusionEnable
                 && self.TryGetComponent(out DelusionChestController delusion)
                 && delusion.SelectedPickupIndex != PickupIndex.none)
             {
-                orig(self);
+                using (new Scope(Source.Ignored, null))
+                    orig(self);
                 return;
             }
             using (new Scope(ChestSource(self.gameObject), OwnerOf(self.gameObject)))

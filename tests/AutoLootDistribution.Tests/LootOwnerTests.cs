@@ -47,14 +47,19 @@ public class LootOwnerTests
     }
 
     [Fact]
-    public void ADisabledSourceLeavesItsLootOnTheGround()
+    public void ADisabledSourceAndAReopenedDelusionChestLeaveTheirLootOnTheGround()
     {
         var run = Game.Start();
         Game.Use(run.players[1], Game.Spawn<ChestBehavior>("LunarChest", "Syringe"));
         Game.Use(run.players[1], Game.Spawn<ShopTerminalBehavior>("LunarShopTerminal", "Hoof"));
+        RunArtifactManager.instance.delusionEnabled = true;
+        Game.OnlySource("UnknownSources", DistributionMode.Nearest);
+        var delusion = Game.Spawn<ChestBehavior>("Chest1", "Syringe");
+        delusion.gameObject.AddComponent<DelusionChestController>().SelectedPickupIndex = delusion.pickup.pickupIndex;
+        Game.Use(run.players[1], delusion);
         Game.Frames();
 
-        Assert.Equal(2, Game.Ground().Length);
+        Assert.Equal(3, Game.Ground().Length);
         Assert.All(run.players, p => Assert.Equal(0, Game.Held(p)));
     }
 
