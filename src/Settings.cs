@@ -337,6 +337,16 @@ namespace AutoLootDistribution
                         (def.Section == "1. General" && def.Key == "VerboseLogging"))
                     {
                         pick.Add(def);
+                        // A setting that only moved to another section keeps its value there.
+                        ConfigEntryBase moved = def.Section == "1. General" ? verbose
+                            : def.Section == "2. Delivery" ? duplicatorSkip
+                            : def.Section == "4.6 Sources - Unknown" && def.Key == "UnknownSources"
+                                ? Sources.Find(x => x.source == Source.Unknown).mode : null;
+                        if (moved != null)
+                        {
+                            moved.SetSerializedValue(o.Value);
+                            migrated = true;
+                        }
                     }
 
                     // Disabled values are not counted, so any real fallback outranks them.

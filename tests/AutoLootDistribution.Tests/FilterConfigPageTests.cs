@@ -95,10 +95,14 @@ public class FilterConfigPageTests
         Assert.Equal(DistributionMode.Random, modes["BazaarLunarShop"]);
         Assert.Equal(DistributionMode.Owner, modes["CraterKeys"]);
         Assert.Equal(DistributionMode.Disabled, modes["BossRewards"]);
+        Assert.Equal(DistributionMode.Nearest, modes["UnknownSources"]);
         Assert.Equal(FallbackMode.Random, Game.LoadFallback);
         Assert.DoesNotContain("[4. Sources]", Game.LoadConfig);
         Assert.DoesNotContain("[6. Fallbacks]", Game.LoadConfig);
         Assert.Contains("Printers = Random", Game.LoadConfig);
+        Assert.Contains("VerboseLogging = false", Game.LoadConfig);
+        Assert.Contains("DuplicatorSkipsHexAndKeyItems = true", Game.LoadConfig);
+        Assert.DoesNotContain("[4.6 Sources - Unknown]", Game.LoadConfig);
         Assert.Contains("Config: the source settings from an older version were split per source; their values were kept.", Game.LoadLog);
     }
 

@@ -32,7 +32,9 @@ internal static class Game
         ConfigPath = Path.Combine(Paths.ConfigPath, Plugin.GUID + ".cfg");
         Directory.CreateDirectory(Paths.ConfigPath);
         OldConfig = "[4. Sources]\nChests = Nearest\nPrintersScrappersShops = Random\nKeep = 1\n\n" +
-                    "[6. Fallbacks]\nChestsFallback = Random\nBossFallback = RoundRobin\nMonsterFallback = Random\nOtherFallback = Disabled\n";
+                    "[6. Fallbacks]\nChestsFallback = Random\nBossFallback = RoundRobin\nMonsterFallback = Random\nOtherFallback = Disabled\n\n" +
+                    "[1. General]\nVerboseLogging = false\n\n[2. Delivery]\nDuplicatorSkipsHexAndKeyItems = true\n\n" +
+                    "[4.6 Sources - Unknown]\nUnknownSources = Nearest\n";
         File.WriteAllText(ConfigPath, OldConfig);
         NetworkServer.active = true;
         Chainloader.LoadPlugins(typeof(RiskOfOptions.RiskOfOptionsPlugin).Assembly, typeof(Plugin).Assembly);
