@@ -7,7 +7,6 @@ using RoR2.Orbs;
 using RoR2.UI;
 using UnityEngine;
 using UnityEngine.Networking;
-using ItemFlight = Brateria.Shared.ItemFlight;
 
 namespace AutoLootDistribution;
 
@@ -288,11 +287,11 @@ internal static class Distributor
     /// </summary>
     static bool WouldBeCorrupted(CharacterMaster player, ItemIndex item)
     {
-        var transform = ContagiousItemManager.GetTransformedItemIndex(item);
+        var voidItem = ContagiousItemManager.GetTransformedItemIndex(item);
         // GetTransformedItemIndex is None for items with no void counterpart, and those are never
         // kept on the ground.
-        return transform != ItemIndex.None && player.inventory &&
-               player.inventory.GetItemCountEffective(transform) > 0;
+        return voidItem != ItemIndex.None && player.inventory &&
+               player.inventory.GetItemCountEffective(voidItem) > 0;
     }
 
     /// <summary>
@@ -362,7 +361,7 @@ internal static class Distributor
                     : m.inventory.GetTotalItemCountOfTier(tier);
                 // Loot still flying to this player is counted too, so a burst of drops spreads out
                 // instead of all going to whoever was lowest before any arrived.
-                if (pending.TryGetValue(m, out var cubes)) candidate.count += cubes[slot];
+                if (pending.TryGetValue(m, out var counts)) candidate.count += counts[slot];
             }
 
             candidates[i] = candidate;
@@ -381,17 +380,17 @@ internal static class Distributor
     /// Flies an item to its recipient and delivers it on arrival. Command cubes
     /// fly with a cube icon and arrive as a droplet.
     /// </summary>
-    static void Send(CharacterMaster tar, ItemIndex item, ItemTier tier, UniquePickup pickup,
-        Vector3 origin, bool cube, in GenericPickupController.CreatePickupInfo info)
+    static void Send(CharacterMaster recipient, ItemIndex item, ItemTier tier, UniquePickup pickup,
+        Vector3 origin, bool commandCube, in GenericPickupController.CreatePickupInfo info)
     {
         // ItemIndex.None marks equipment, which uses EquipmentSlot.
-        var loot = new Loot { origin = origin, itemIndex = item, pickup = pickup, recipient = tar,
+        var loot = new Loot { origin = origin, itemIndex = item, pickup = pickup, recipient = recipient,
             tierSlot = item == ItemIndex.None ? EquipmentSlot : Slot(tier),
-            commandCube = cube, recycled = info.recycled, duplicated = info.duplicated, chest = info.chest };
+            commandCube = commandCube, recycled = info.recycled, duplicated = info.duplicated, chest = info.chest };
 
         // Items fly with their icon, command cubes with a cube icon.
         var orb = new ItemFlightOrb { origin = origin, itemIndex = item, stack = 1 };
-        if (cube)
+        if (commandCube)
         {
             loot.cubeInfo = info;
             var dropletDef = PickupCatalog.GetPickupDef(pickup.pickupIndex);
@@ -409,27 +408,27 @@ internal static class Distributor
         // Counted while flying, so balanced choices see loot still on its way.
         if (Settings.Animation && OrbManager.instance)
         {
-            var body = tar.GetBody();
+            var body = recipient.GetBody();
             // This is taken at launch so that loot whose recipient leaves mid-flight drops where
             // they last stood.
             if (body) loot.lastRecipientPosition = ItemFlight.DropPoint(body, body.footPosition);
             // TryAdd keeps an existing array. Each array holds TierSlots + 1 = 17 counters, so the
             // equipment slot, index 16, fits.
-            pending.TryAdd(tar, new int[TierSlots + 1]);
-            pending[tar][loot.tierSlot]++;
+            pending.TryAdd(recipient, new int[TierSlots + 1]);
+            pending[recipient][loot.tierSlot]++;
             loot.counted = true;
         }
 
-        ItemFlight.Launch(orb, tar, Settings.TravelTime, Settings.Animation, stageEnding => Complete(loot, stageEnding));
+        ItemFlight.Launch(orb, recipient, Settings.TravelTime, Settings.Animation, stageEnding => Complete(loot, stageEnding));
     }
 
     static void Complete(Loot loot, bool stageEnding)
     {
         // FlushInFlight clears pending while flights can still complete, so a count is lowered
         // only when an entry exists and is above zero. It never goes negative.
-        if (loot.counted && pending.TryGetValue(loot.recipient, out var cubes) && cubes[loot.tierSlot] > 0)
+        if (loot.counted && pending.TryGetValue(loot.recipient, out var counts) && counts[loot.tierSlot] > 0)
         {
-            cubes[loot.tierSlot]--;
+            counts[loot.tierSlot]--;
         }
 
         SafeDeliver(loot, stageEnding);
@@ -450,36 +449,36 @@ internal static class Distributor
     /// <summary>
     /// A delivery that fails is logged and must not stop the others.
     /// </summary>
-    static void SafeDeliver(Loot orb, bool stageEnding)
+    static void SafeDeliver(Loot loot, bool stageEnding)
     {
         try
         {
-            Deliver(orb, stageEnding);
+            Deliver(loot, stageEnding);
         }
         catch (Exception e)
         {
             // The def may be null here, hence the fallback name.
-            Log.Error($"Delivering {PickupCatalog.GetPickupDef(orb.pickup.pickupIndex)?.internalName ?? "a pickup"} failed: {e}");
+            Log.Error($"Delivering {PickupCatalog.GetPickupDef(loot.pickup.pickupIndex)?.internalName ?? "a pickup"} failed: {e}");
         }
     }
 
-    static void Deliver(Loot orb, bool stageEnding)
+    static void Deliver(Loot loot, bool stageEnding)
     {
-        var target = orb.recipient;
+        var target = loot.recipient;
         var body = target ? target.GetBody() : null;
 
-        if (orb.commandCube)
+        if (loot.commandCube)
         {
             // A cube arriving as the stage ends is spawned on the next stage.
             if (stageEnding)
             {
                 // The recipient is kept so the cube spawns at their feet on the next stage.
-                carriedOver.Add((orb.cubeInfo, target));
+                carriedOver.Add((loot.cubeInfo, target));
                 return;
             }
 
             // The cube is spawned as a droplet beside its recipient.
-            SpawnDroplet(in orb.cubeInfo, ItemFlight.DropPoint(body, orb.origin));
+            SpawnDroplet(in loot.cubeInfo, ItemFlight.DropPoint(body, loot.origin));
             return;
         }
 
@@ -489,8 +488,8 @@ internal static class Distributor
             // A recipient that is gone gets the item dropped at the last place
             // they stood, or on the next stage when this one is ending.
             var info = new GenericPickupController.CreatePickupInfo {
-                pickup = orb.pickup, rotation = Quaternion.identity,
-                recycled = orb.recycled, duplicated = orb.duplicated, chest = orb.chest };
+                pickup = loot.pickup, rotation = Quaternion.identity,
+                recycled = loot.recycled, duplicated = loot.duplicated, chest = loot.chest };
             if (stageEnding)
             {
                 // A null recipient makes SpawnCarriedOver give the droplet to the first free
@@ -501,11 +500,11 @@ internal static class Distributor
 
             // lastRecipientPosition is unset when the flight was not animated or the recipient had
             // no body at launch. The origin is used then.
-            SpawnDroplet(in info, ItemFlight.DropPoint(body, orb.lastRecipientPosition ?? orb.origin));
+            SpawnDroplet(in info, ItemFlight.DropPoint(body, loot.lastRecipientPosition ?? loot.origin));
             return;
         }
 
-        var pickup = orb.pickup;
+        var pickup = loot.pickup;
         var def = PickupCatalog.GetPickupDef(pickup.pickupIndex);
 
         // With notifications on, the item is granted the way a normal pickup is.
@@ -513,19 +512,19 @@ internal static class Distributor
         {
             // Duplicated items, and items whose duplicator copy is blocked, go
             // straight into the inventory after a conflicting item is dropped.
-            if (orb.duplicated || Settings.BlocksDuplicatorCopy(orb.itemIndex))
+            if (loot.duplicated || Settings.BlocksDuplicatorCopy(loot.itemIndex))
             {
                 // This runs before granting, so the player never ends up holding two items of one
                 // exclusive group.
-                DropMutuallyExclusive(target.inventory, orb.itemIndex);
-                GiveToInventory(target.inventory, orb.itemIndex, in pickup);
+                DropMutuallyExclusive(target.inventory, loot.itemIndex);
+                GiveToInventory(target.inventory, loot.itemIndex, in pickup);
                 // Temporary items are reported with their own pickup class.
                 body.OnPickup(pickup.isTempItem ? CharacterBody.PickupClass.TempItem : CharacterBody.PickupClass.Item);
                 GenericPickupController.SendPickupMessage(target, pickup);
             }
             else
             {
-                var context = new PickupDef.GrantContext { body = body, position = orb.origin,
+                var context = new PickupDef.GrantContext { body = body, position = loot.origin,
                     rotation = Quaternion.identity, uniquePickup = pickup };
                 def.attemptGrant(ref context);
                 body.OnPickup(pickup.isTempItem ? CharacterBody.PickupClass.TempItem : CharacterBody.PickupClass.Item);
@@ -536,31 +535,31 @@ internal static class Distributor
                 }
             }
 
-            JustDropItemsCompat.Notify(target, orb.itemIndex, orb.recycled, orb.duplicated);
-            SetDelusionPickup(orb);
+            JustDropItemsCompat.Notify(target, loot.itemIndex, loot.recycled, loot.duplicated);
+            SetDelusionPickup(loot);
             return;
         }
 
         // Reached with no body, no grant hook, or notifications off. The item goes straight into
         // the inventory, so a dead recipient still gets it.
-        GiveToInventory(target.inventory, orb.itemIndex, in pickup);
+        GiveToInventory(target.inventory, loot.itemIndex, in pickup);
 
         if (Settings.Notify)
         {
             GenericPickupController.SendPickupMessage(target, pickup);
         }
 
-        JustDropItemsCompat.Notify(target, orb.itemIndex, orb.recycled, orb.duplicated);
-        SetDelusionPickup(orb);
+        JustDropItemsCompat.Notify(target, loot.itemIndex, loot.recycled, loot.duplicated);
+        SetDelusionPickup(loot);
     }
 
     /// <summary>
     /// Tells the chest which pickup it gave while Delusion is enabled.
     /// </summary>
-    static void SetDelusionPickup(Loot orb)
+    static void SetDelusionPickup(Loot loot)
     {
-        if (orb.chest && RunArtifactManager.instance && DelusionChestController.isDelusionEnable)
-            orb.chest.CallRpcSetDelusionPickupIndex(orb.pickup.pickupIndex);
+        if (loot.chest && RunArtifactManager.instance && DelusionChestController.isDelusionEnable)
+            loot.chest.CallRpcSetDelusionPickupIndex(loot.pickup.pickupIndex);
     }
 
     static void GiveToInventory(Inventory inv, ItemIndex item, in UniquePickup pickup)
