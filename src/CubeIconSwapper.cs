@@ -16,21 +16,21 @@ namespace AutoLootDistribution
         {
             // Added once per effect. The trail colours are saved only at that point, so later
             // tints multiply the untinted colours.
-            if (!effect.TryGetComponent(out CubeIconSwapper t))
+            if (!effect.TryGetComponent(out CubeIconSwapper swapper))
             {
-                t = effect.gameObject.AddComponent<CubeIconSwapper>();
-                t.effect = effect;
-                t.effectComponent = effect.GetComponent<EffectComponent>();
+                swapper = effect.gameObject.AddComponent<CubeIconSwapper>();
+                swapper.effect = effect;
+                swapper.effectComponent = effect.GetComponent<EffectComponent>();
                 if (effect.trailToColor)
                 {
-                    t.trailStart = effect.trailToColor.startColor;
-                    t.trailEnd = effect.trailToColor.endColor;
+                    swapper.trailStart = effect.trailToColor.startColor;
+                    swapper.trailEnd = effect.trailToColor.endColor;
                 }
             }
 
             // Every Attach call that gets past this check starts a new Run.
             if (!Settings.CommandIcons || !CubeIcons.CommandEnabled) return;
-            t.StartCoroutine(t.Run());
+            swapper.StartCoroutine(swapper.Run());
         }
 
         System.Collections.IEnumerator Run()

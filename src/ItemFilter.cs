@@ -137,23 +137,23 @@ namespace AutoLootDistribution
                 {
                     // Players without a body are a fallback. The first such player is used only
                     // when no eligible player has a body.
-                    int best = -1, bestAlive = -1;
-                    float dBest = float.MaxValue;
+                    int best = -1, firstBodiless = -1;
+                    float bestDistance = float.MaxValue;
                     for (int i = 0; i < n; i++)
                     {
                         if (!players[i].valid)
                             continue;
                         if (!players[i].hasBody)
                         {
-                            if (bestAlive < 0) bestAlive = i;
+                            if (firstBodiless < 0) firstBodiless = i;
                         }
-                        else if (players[i].sqrDistance < dBest)
+                        else if (players[i].sqrDistance < bestDistance)
                         {
-                            dBest = players[i].sqrDistance;
+                            bestDistance = players[i].sqrDistance;
                             best = i;
                         }
                     }
-                    return best >= 0 ? best : bestAlive;
+                    return best >= 0 ? best : firstBodiless;
                 }
 
                 case DistributionMode.Random:

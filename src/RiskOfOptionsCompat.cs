@@ -33,10 +33,7 @@ namespace AutoLootDistribution
                 // The CHEF protection option is registered right after the CHEF mode and only
                 // matters while that mode is not Disabled.
                 if (s.source == Source.WanderingChef)
-                {
-                    var settingsSource = s;
-                    RooHelper.CheckBox(Settings.chefProtect, () => settingsSource.mode.Value == DistributionMode.Disabled);
-                }
+                    RooHelper.CheckBox(Settings.chefProtect, () => s.mode.Value == DistributionMode.Disabled);
             }
             RooHelper.Text(Settings.tiers);
             RooHelper.CheckBox(Settings.skipObjective);

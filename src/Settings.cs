@@ -312,8 +312,8 @@ namespace AutoLootDistribution
                 {
                     // Only a value that parses as a DistributionMode name or number is taken;
                     // anything else leaves the current value.
-                    if (s.oldKey != null && orphans.TryGetValue(new ConfigDefinition(OldSources, s.oldKey), out var s2) &&
-                        Enum.TryParse(s2.Trim(), out DistributionMode m))
+                    if (s.oldKey != null && orphans.TryGetValue(new ConfigDefinition(OldSources, s.oldKey), out var oldValue) &&
+                        Enum.TryParse(oldValue.Trim(), out DistributionMode m))
                     {
                         s.mode.Value = m;
                         migrated = true;
