@@ -31,18 +31,18 @@ namespace AutoLootDistribution
         public const string GUID = "com.Brateria.AutoLootDistribution";
         public const string NAME = "AutoLootDistribution";
         public const string VERSION = "1.0.0";
-        private static Source ctxSource; //the source we have set for now.
-        private static CharacterMaster ctxOwner; //or the player who called for.
+        private static Source ctxSource; //the source of the drop scope now open.
+        private static CharacterMaster ctxOwner; //and its owner.
         /// <summary>
         /// Keys are scene objects. Entries only leave on a failed interaction or when the stage or
         /// run clears the table.
         /// </summary>
         private static readonly Dictionary<GameObject, CharacterMaster> interactors = new Dictionary<GameObject, CharacterMaster>(); //who last interacted with each object.
         private static bool interactionSucceeded; //indicates if the last interaction went through.
-        //Tracking who dealth the kill for sonorus.
+        //The killer in the death being handled, for Sonorous Whispers.
         private static CharacterMaster deathAttacker;
-        private static bool inCharacterDeath; //are we in char death.
-        private static bool sonorousNext; //did the sonorus next the droplet.
+        private static bool inCharacterDeath; //inside GlobalEventManager.OnCharacterDeath.
+        private static bool sonorousNext; //the next droplet is a Sonorous Whispers drop.
         //Solus Extractor.
         private static readonly Dictionary<ItemDuplicatorController, CharacterMaster> extractorVictims = new Dictionary<ItemDuplicatorController, CharacterMaster>();
         /// <summary>
@@ -63,10 +63,10 @@ namespace AutoLootDistribution
             RoR2Application.onLoad += Distributor.InitIcons;  //The Cube icon.
             CubeIcons.Load(System.IO.Path.GetDirectoryName(Info.Location));
             HookUtil.Add(GameMembers.PickupTakenOrbEffect_OnEnable, typeof(Plugin), nameof(OnPickupOrbEffectEnable));
-            string Folder = System.IO.Path.GetDirectoryName(Info.Location);
-            RooPage.TryRegister(() => RiskOfOptionsCompat.Register(Folder));
+            string pluginFolder = System.IO.Path.GetDirectoryName(Info.Location);
+            RooPage.TryRegister(() => RiskOfOptionsCompat.Register(pluginFolder));
 
-            //Printer/Chests.
+            //Every droplet.
             HookUtil.Add(GameMembers.PickupDropletController_CreatePickupDroplet, typeof(Plugin), nameof(OnCreatePickupDroplet));
             //Interactors.
             HookUtil.Add(GameMembers.Interactor_PerformInteraction, typeof(Plugin), nameof(OnPerformInteraction));
@@ -74,18 +74,18 @@ namespace AutoLootDistribution
             // right after the original returns.
             GlobalEventManager.OnInteractionsGlobal
             += (Interactor _, IInteractable __, GameObject ___) => interactionSucceeded = true;
-            //Vessel of Origin.
+            //Artifact of Sacrifice.
             HookUtil.Add(GameMembers.SacrificeArtifactManager_OnServerCharacterDeath, typeof(Plugin), nameof(OnSacrificeDeath));
             //START OF Sonorous Whispers
             HookUtil.Add(GameMembers.GlobalDeathRewards_OnCharacterDeathGlobal, typeof(Plugin), nameof(OnGlobalDeathRewards));
             HookUtil.Add(GameMembers.GlobalEventManager_OnCharacterDeath, typeof(Plugin), nameof(OnCharacterDeath));
             HookUtil.Add(GameMembers.PickupDropTable_GeneratePickup, typeof(Plugin), nameof(OnGeneratePickup));
             //END OF Sonorous Whispers
-            //Rusted Lockbox, Gold chests, lunar/void pods, adaptive chest engi + delusion chests
+            //Chests, lockboxes, lunar pods, void cradles and Delusion chests.
             HookUtil.Add(GameMembers.ChestBehavior_ItemDrop, typeof(Plugin), nameof(OnChestItemDrop));
-            //Encrusted Lockbox
+            //Adaptive Chest.
             HookUtil.Add(GameMembers.RouletteChestController_EjectPickupServer, typeof(Plugin), nameof(OnRouletteEject));
-            //Mine Backpack
+            //Scavenger bag.
             HookUtil.Add(GameMembers.ScavBackpackBehavior_ItemDrop, typeof(Plugin), nameof(OnScavBackpackDrop));
             //Shrine of Chance
             HookUtil.Add(GameMembers.ShrineChanceBehavior_AddShrineStack, typeof(Plugin), nameof(OnShrineChance));
@@ -94,35 +94,35 @@ namespace AutoLootDistribution
             //Scrapper.
             HookUtil.Add(GameMembers.ScrappingToIdle_OnEnter, typeof(Plugin), nameof(OnScrapperDrop));
             HookUtil.Add(GameMembers.DroneScrappingToIdle_DropPickup, typeof(Plugin), nameof(OnDroneScrapperDrop));
-            //Solus vendor in Alloy world unique.
+            //Charity Node (Solus vendor shrine).
             HookUtil.Add(GameMembers.DropItem_OnEnter, typeof(Plugin), nameof(OnSolusVendorDrop));
             //Chef.
             HookUtil.Add(GameMembers.MealPrepController_BeginCookingServer, typeof(Plugin), nameof(OnBeginCooking));
             HookUtil.Add(GameMembers.CookingToIdle_DropItem, typeof(Plugin), nameof(OnChefDrop));
-            //Mithrix key + the made close Key, Repurposed Crater unique.
+            //Repurposed Crater keys.
             HookUtil.Add(GameMembers.PowerOrbKeySpawner_SpawnKey, typeof(Plugin), nameof(OnKeySpawner));
             HookUtil.Add(GameMembers.PowerOrbEventIdle_SpawnKey, typeof(Plugin), nameof(OnKeyEventIdle));
             HookUtil.Add(GameMembers.PowerOrbEventSpawnOrb_SpawnKey, typeof(Plugin), nameof(OnKeyEventSpawnOrb));
             HookUtil.Add(GameMembers.ItemDef_AttemptGrant, typeof(Plugin), nameof(OnItemAttemptGrant));
             //Mimic
             HookUtil.Add(GameMembers.Death_SpawnDropletServer, typeof(Plugin), nameof(OnMimicDrop));
-            //Soluse extractor + Its duplicator Duplicator
+            //Solus Extractor and its duplicator.
             HookUtil.Add(GameMembers.ItemDuplicatorController_DuplicateItem, typeof(Plugin), nameof(OnExtractorDuplicate));
             HookUtil.Add(GameMembers.ItemDuplicatorController_OnDestroy, typeof(Plugin), nameof(OnExtractorDestroy));
-            //Extracted lutes/cargo, Malachite spire, Outer wrath (Closest-ish.)
+            //Drifter: Salvage and Tinker.
             HookUtil.Add(GameMembers.Salvage_DropTempItemServer, typeof(Plugin), nameof(OnDrifterSalvage));
             HookUtil.Add(GameMembers.TinkerProjectile_TransmuteTargetObject, typeof(Plugin), nameof(OnTinkerTransmute));
-            //Sunder drone.
+            //Junk Drone.
             HookUtil.Add(GameMembers.Surprise_DropTempItemServer, typeof(Plugin), nameof(OnJunkDroneDrop));
             //Hoard.
             HookUtil.Add(GameMembers.Destroy_FixedUpdate, typeof(Plugin), nameof(OnHoardDestroy));
-            //Boss rewards.
+            //Choice orbs: command cubes, Void Potentials.
             HookUtil.Add(GameMembers.PickupPickerController_CreatePickup, typeof(Plugin), nameof(OnPickerCreatePickup));
-            //Bosses + (Aurelioite bosses) + totem of sacrifice
+            //Boss, Wake and Totem of Sacrifice rewards.
             HookUtil.Add(GameMembers.BossGroup_DropRewards, typeof(Plugin), nameof(OnBossRewards));
             HookUtil.Add(GameMembers.WakeController_DropShamanRewards, typeof(Plugin), nameof(OnWakeRewards));
             HookUtil.Add(GameMembers.SpawnAltarZoneController_DropItems, typeof(Plugin), nameof(OnAltarZoneRewards));
-            //manages fake loots.
+            //Stage and run bookkeeping.
             Stage.onServerStageBegin += _ => { interactors.Clear(); Distributor.OnStageBegin(); };
             // Drops still in flight are flushed when a stage ends or the scene exits, so none are
             // lost across the transition.
@@ -193,14 +193,14 @@ namespace AutoLootDistribution
                 inCharacterDeath = prevIn;
                 // Cleared even when unused, so a flag raised during this death can't be applied to
                 // some later droplet.
-                sonorousNext = false; // always check it if it used.
+                sonorousNext = false;
             }
         }
 
         private static UniquePickup OnGeneratePickup(Func<PickupDropTable, Xoroshiro128Plus, UniquePickup> orig, PickupDropTable self, Xoroshiro128Plus rng)
         {
             UniquePickup result = orig(self, rng);
-            //if dying sonorus ignites
+            // The Sonorous Whispers table rolled during a death marks the next droplet.
             if (inCharacterDeath && self && ReferenceEquals(self, GlobalEventManager.CommonAssets.dtSonorousEchoPath))
                 sonorousNext = true;
             return result;
@@ -248,9 +248,9 @@ namespace AutoLootDistribution
                 return Source.Cauldron;
             if (name.Contains("shrinecleanse"))
                 return Source.CleansingPool;
-            if (name.StartsWith("lunarshopterminal")) // Gr/Blu/Red.
+            if (name.StartsWith("lunarshopterminal"))
                 return Source.LunarShop;
-            return Source.Multishop; //The sale star, the Golden coast bazaar, and a Green Floppa.
+            return Source.Multishop;
         }
         /// <summary>Trimmed name that drops Clone off the end.</summary>
         private static string PrefabName(UnityEngine.GameObject go)
@@ -380,7 +380,7 @@ namespace AutoLootDistribution
             orig(self, item);
             if (!NetworkServer.active)
                 return;
-            //what happens when the extracor steals an item.
+            // Record whom the extractor stole from.
             try
             {
                 // The reflected fields can be null, so each lookup is null-conditional. Only the
@@ -401,7 +401,7 @@ namespace AutoLootDistribution
             // destroyed controllers. If no victim was recorded, the drops get a null owner.
             extractorVictims.TryGetValue(self, out CharacterMaster victim);
             extractorVictims.Remove(self);
-            //loots spawn for it's victim.
+            // Its drops go to its victim.
             using (new Scope(Source.SolusExtractor, victim))
                 orig(self);
         }
@@ -431,10 +431,9 @@ namespace AutoLootDistribution
                 orig(self, velocity);
         }
 
-        //The primary form of doubling from hoards drop random items.
         private static void OnHoardDestroy(Action<EntityStates.Drifter.Hoard.Destroy> orig, EntityStates.Drifter.Hoard.Destroy self)
         {
-            // Same idea: the hoard's extra drops are kept out of the Unknown fallback.
+            // The hoard's extra drops are kept out of the Unknown fallback.
             using (new Scope(Source.Ignored, null))
                 orig(self);
         }
@@ -475,13 +474,13 @@ namespace AutoLootDistribution
                 {
                     NetworkUIPromptController prompt = self.GetComponent<NetworkUIPromptController>();
                     if (prompt && Distributor.GiveChoice(prompt.currentParticipantMaster, pickup, self.transform.position, self.chestGeneratedFrom))
-                        return; //picker.
+                        return;
                 }
                 catch (Exception ex)
                 {
                     Log.Error(ex);
                     if (Distributor.HandedOver)
-                        return; //boss.
+                        return;
                 }
             }
             // Tagged Ignored rather than left as None, so the Unknown fallback in
@@ -495,7 +494,7 @@ namespace AutoLootDistribution
             orig(self);
             CubeIconSwapper.Attach(self);
         }
-        /// <summary>Barrels remember who popped it.</summary>
+        /// <summary>The master who last interacted with an object, or null.</summary>
         private static CharacterMaster OwnerOf(GameObject go) =>
             go && interactors.TryGetValue(go, out CharacterMaster m) ? m : null;
 
